@@ -86,10 +86,9 @@ namespace CommLib
         public override int Read(byte[] data, int offset, int size)
         {
             // Without an attached SerialIO (the parameterless constructor) reads fail with
-            // CommException 133; offset is not forwarded, so received bytes land from the start of
-            // data.
+            // CommException 133.
             if (m_pSerialIO != null)
-                return m_pSerialIO.Receive(data, size);
+                return m_pSerialIO.Receive(data, offset, size);
             else
                 throw new CommException(133, 0);
         }
@@ -132,8 +131,6 @@ namespace CommLib
         /// <param name="size">«Ýª½é ³Ì©</param>
         public override void Write(byte[] buf, int offset, int size)
         {
-            // Unlike Read, offset is passed through here; a stream built without a SerialIO throws
-            // CommException 133 on every write.
             if (m_pSerialIO != null)
                 m_pSerialIO.Send(buf, offset, size);
             else
