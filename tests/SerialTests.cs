@@ -77,8 +77,7 @@ namespace CommLib.Tests
             Task<bool> receiving = Task.Run(() => receiver.XModemReceive(got));
             Assert.True(sender.XModemSend(new MemoryStream(data)));
             Assert.True(receiving.Result);
-            Assert.Equal(data, got.ToArray()[..1300]);
-            Assert.All(got.ToArray()[1300..], b => Assert.Equal(0x1A, b));
+            Assert.Equal(data.Concat(Enumerable.Repeat((byte)0x1A, protocol == ProtocolValues.XModem1K ? 748 : 108)), got.ToArray());
         }
     }
 }
