@@ -33,7 +33,7 @@ namespace CommLib.Tests
             return io;
         }
 
-        /// <summary>Jobs 1 and 3: a stream reads what the other end writes</summary>
+        /// <summary>Jobs 1 and 3: a stream reads what the other end writes, by threads at their priorities</summary>
         [Fact]
         public void StreamCarriesBytes()
         {
