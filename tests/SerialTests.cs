@@ -33,7 +33,7 @@ namespace CommLib.Tests
             return io;
         }
 
-        /// <summary>Jobs 1 and 3: a stream reads what the other end writes, by threads at their priorities</summary>
+        /// <summary>A stream reads what the other end writes, by threads at their priorities</summary>
         [Fact]
         public void StreamCarriesBytes()
         {
@@ -52,7 +52,7 @@ namespace CommLib.Tests
             Assert.Contains(ThreadPriority.Highest, started);
         }
 
-        /// <summary>Job 2: errors 133 and 134, by exception and by event</summary>
+        /// <summary>Errors 133 and 134, by exception and by event</summary>
         [Fact]
         public void ErrorsAreReported()
         {
