@@ -137,7 +137,7 @@ namespace CommLib
                 throw new CommException(133, 0);
         }
 
-        public void lt()
+        public void SuppressFinalize()
         {
             // Only stops the finalizer for this instance; the SerialIO is left open and untouched.
             System.GC.SuppressFinalize(this);
